@@ -88,8 +88,8 @@ namespace DownLoader
             lock (FileDataMap)
             {
                 // Finds a recorded range that ends after idx; dictionary order is insertion order,
-                // and RebuildFileMap re-adds entries in that same order, so this is not always the
-                // lowest such range.
+                // and RebuildFileMap re-adds entries in ascending offset order, but ranges added
+                // since the last rebuild follow them, so this is not always the lowest such range.
                 var ob = FileDataMap.FirstOrDefault(x => x.Key + x.Value > idx);
                 // When nothing ends after idx and idx is past the file end, the search restarts
                 // from offset 0.
@@ -230,7 +230,7 @@ namespace DownLoader
             {
                 FileDataMap.Clear();
             }
-            foreach (var a in old)
+            foreach (var a in old.OrderBy(x => x.Key))
             {
                 UpdateFileDataMap(a.Key, a.Value);
             }
