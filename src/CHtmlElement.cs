@@ -643,9 +643,8 @@ namespace DownLoader
                 else
                 {
                     int l = str.IndexOf(' ', sp1);
-                    // For an unquoted value at the very end, the last character is left out
-                    // because the end is set to Length - 1.
-                    if (l < 0) { l = str.Length - 1; }
+                    // An unquoted value at the very end runs to the end of the text.
+                    if (l < 0) { l = str.Length; }
                     idx = l + 1;
                     val = str.Substring(sp1, l - sp1);
                     return att;
