@@ -169,11 +169,12 @@ namespace DownLoader
 
             string headstr;
 
-            // The text is taken only when the head is missing or blank. The index is then moved to
-            // st + 1, so the next call resumes after the '<'.
+            // The text is taken only when the head is missing or blank: it runs from idx up to the
+            // next '<', or to the end when there is none. The index is then moved to st + 1, so
+            // the next call resumes after the '<'.
             if (ed < 0 || st < 0 || string.IsNullOrWhiteSpace(headstr = htmlstr.Substring(st + 1, ed - st - 1)))
             {
-                innertext = htmlstr.Substring(idx, idx - st - 1);
+                innertext = htmlstr.Substring(idx, (st < 0 ? htmlstr.Length : st) - idx);
                 idx = st + 1;
                 return null;
             }
