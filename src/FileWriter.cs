@@ -28,7 +28,7 @@ namespace DownLoader
         /// <summary>
         /// 获取当前下载段落
         /// </summary>
-        public KeyValuePair<long, long>[] Maps => FileDataMap.OrderBy(x => x.Key).ToArray();
+        public KeyValuePair<long, long>[] Maps { get { lock (FileDataMap) { return FileDataMap.OrderBy(x => x.Key).ToArray(); } } }
         /// <summary>
         /// 获取临时文件当前长度
         /// </summary>
@@ -36,7 +36,7 @@ namespace DownLoader
         /// <summary>
         /// 下载总长度
         /// </summary>
-        public long DownLoads => FileDataMap.Sum(x => x.Value);
+        public long DownLoads { get { lock (FileDataMap) { return FileDataMap.Sum(x => x.Value); } } }
         /// <summary>
         /// 文件流是否已经被关闭
         /// </summary>
@@ -87,15 +87,16 @@ namespace DownLoader
         {
             lock (FileDataMap)
             {
-                // Finds a recorded range that ends after idx; dictionary order is insertion order,
-                // and RebuildFileMap re-adds entries in ascending offset order, but ranges added
-                // since the last rebuild follow them, so this is not always the lowest such range.
-                var ob = FileDataMap.FirstOrDefault(x => x.Key + x.Value > idx);
-                // When nothing ends after idx and idx is past the file end, the search restarts
+                // Finds the recorded range that holds idx. Dictionary order is insertion order:
+                // RebuildFileMap re-adds entries in ascending offset order, but ranges added since
+                // the last rebuild follow them, so the next range found below is not always the
+                // lowest one.
+                var ob = FileDataMap.FirstOrDefault(x => x.Key <= idx && x.Key + x.Value > idx);
+                // When no range holds idx and idx is past the file end, the search restarts
                 // from offset 0.
                 if (ob.Value <= 0 && idx > FileLenth) { return GetNextIdleMap(0); }
-                // Start of the free gap: the end of the range that reaches past idx, or idx itself
-                // if no range does.
+                // Start of the free gap: the end of the range that holds idx, or idx itself if no
+                // range does.
                 long sa = (ob.Value > 0) ? ob.Key + ob.Value : idx;
                 ob = FileDataMap.FirstOrDefault(x => x.Key > idx);
                 // End of the free gap: the start of the next recorded range, or the file length if
@@ -153,10 +154,12 @@ namespace DownLoader
                 FileStream.Position = data.Key;
                 FileStream.Write(data.Value, 0, data.Value.Length);
                 // The map is updated before the chunk leaves the queue.
-                UpdateFileDataMap(data.Key, data.Value.Length);
+                lock (FileDataMap) { UpdateFileDataMap(data.Key, data.Value.Length); }
                 lock (TempDatas)
                 {
-                    TempDatas.Remove(data.Key);
+                    // A longer chunk that replaced this one meanwhile stays queued and is written
+                    // next.
+                    if (TempDatas[data.Key] == data.Value) { TempDatas.Remove(data.Key); }
                 }
             }
             FileStream.Flush();
@@ -229,10 +232,10 @@ namespace DownLoader
             lock (FileDataMap)
             {
                 FileDataMap.Clear();
-            }
-            foreach (var a in old.OrderBy(x => x.Key))
-            {
-                UpdateFileDataMap(a.Key, a.Value);
+                foreach (var a in old.OrderBy(x => x.Key))
+                {
+                    UpdateFileDataMap(a.Key, a.Value);
+                }
             }
             SaveFileMap();
         }
@@ -241,9 +244,8 @@ namespace DownLoader
         /// </summary>
         public void SaveFileMap()
         {
-            // File.OpenWrite does not truncate, so a shorter map leaves old bytes after the new
-            // end of the file.
-            using (var file = File.OpenWrite(MapFileSavePath))
+            // File.Create truncates, so a shorter map leaves no old bytes after its end.
+            using (var file = File.Create(MapFileSavePath))
             {
                 //先写入文件地址
                 var dt = Encoding.UTF8.GetBytes(SavedUrl);

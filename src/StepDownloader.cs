@@ -213,11 +213,12 @@ namespace DownLoader
         public static long GetSourceLenth(Uri url, out string nm)
         {
             nm = string.Empty;
+            WebResponse rsp = null;
             try
             {
                 // A two-byte range request is enough to get a Content-Range header whose total
                 // after the slash is the full file size.
-                WebResponse rsp = GetResponse(url, 9000, 0, 1);
+                rsp = GetResponse(url, 9000, 0, 1);
                 string rg = rsp.Headers.Get("Content-Range");
                 string cd = rsp.Headers.Get("Content-Disposition");
                 // nm is filled from Content-Disposition here but may be replaced below by a link
@@ -250,6 +251,10 @@ namespace DownLoader
             {
                 return -1;
             }
+            finally
+            {
+                rsp?.Close();
+            }
         }
         private void DownLoadDatas(Stream st, long from, long to)
         {
@@ -265,6 +270,7 @@ namespace DownLoader
                 // next pass.
                 if (ReceivedData?.Invoke(from, sb) == true)
                 {
+                    IsCanceled = true;
                     break;
                 }
                 from += len;

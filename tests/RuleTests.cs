@@ -32,6 +32,7 @@ namespace DownLoader.Tests
             Write(w, 260, 10);
             Assert.Equal(new[] { (0L, 220L), (260L, 10L) }, w.Maps.Select(x => (x.Key, x.Value)));
             Assert.Equal(new System.Collections.Generic.KeyValuePair<long, long>(220, 260), w.GetNextIdleMap(100));
+            Assert.Equal(new System.Collections.Generic.KeyValuePair<long, long>(230, 260), w.GetNextIdleMap(230));
 
             Assert.True(w.SubmitData(10, new byte[50]));
             Assert.False(w.SubmitData(210, new byte[50]));
