@@ -331,9 +331,9 @@ namespace DownLoader
             if (head.StartsWith("!--"))
             {
                 // st + 4 skips "<!--", so the comment body is read up to "-->" rather than to the
-                // first '>'.
+                // first '>'. The text before the comment is kept ahead of the body.
                 idx = st + 4;
-                ptxt = GetInnerText(src, ref idx, "-->");
+                ptxt += GetInnerText(src, ref idx, "-->");
                 tag = "!--";
                 atts = string.Empty;
                 isclose = true;
@@ -343,10 +343,10 @@ namespace DownLoader
             //read text
             if (head.StartsWith("![CDATA["))
             {
-                // st + 9 skips "<![CDATA[". The CDATA text is prepended to the text of the
-                // following label, so CDATA never forms its own element.
+                // st + 9 skips "<![CDATA[". The text before it and the CDATA text are prepended
+                // to the text of the following label, so CDATA never forms its own element.
                 idx = st + 9;
-                ptxt = GetInnerText(src, ref idx, "]]>");
+                ptxt += GetInnerText(src, ref idx, "]]>");
                 var flag = GetNextLabel(src, ref idx, out var txt, out tag, out atts, out isclose);
                 ptxt += txt;
                 return flag;
@@ -373,11 +373,13 @@ namespace DownLoader
                 var flen = head.Length;
                 // This walks head by head until "/script" or "/style". Any '<' inside the body
                 // that forms a head is skipped over, not parsed.
-                while (!head.ToLower().StartsWith("/" + tag))
+                while (head != null && !head.ToLower().StartsWith("/" + tag))
                 {
                     idx = i0 + 1;
                     head = GetHeadFromSrc(src, ref idx, out _, out i0);
                 }
+                // With no closing tag the text ends here, and so does the scan.
+                if (head == null) { isclose = true; return false; }
                 // The body runs from after "<tag ...>" (head length plus the two brackets) up to
                 // the start of the closing tag.
                 ptxt += src.Substring(st + flen + 2, (i0 - st - flen - 2)); //提取
@@ -424,16 +426,20 @@ namespace DownLoader
                 // children. It never creates an element of its own.
                 if (tag.StartsWith("/"))//是一个结束标签
                 {
-                    if (!TransAsChild(eles, tag.TrimStart('/').Trim(), ptxt))
+                    if (!TransAsChild(eles, tag.TrimStart('/').Trim(), ptxt) && eles.Count > 0)
                     {
                         // With no open start tag to match, the text before the stray closing tag
-                        // is added to the last element.
+                        // is added to the last element, if there is one.
                         eles.Last().InnerText += ptxt;
                     }
                 }
                 else
                 {
-                    eles.Add(CreateNew(default, tag, ptxt.Trim(), GetAttsFromStr(att), null, isclose));
+                    // Before an ordinary start tag the text belongs to the innermost open element;
+                    // comment, "?", script and style labels keep it with their own text.
+                    var par = (tag == "!--" || tag == "?" || tag == "script" || tag == "style") ? null : eles.LastOrDefault(x => !x.IsClosed);
+                    if (par != null) { par.InnerText += ptxt.Trim(); }
+                    eles.Add(CreateNew(default, tag, par == null ? ptxt.Trim() : string.Empty, GetAttsFromStr(att), null, isclose));
                 }
             }
             return eles;
@@ -614,15 +620,16 @@ namespace DownLoader
                     idx = idx + 1;
                     return GetNextAtt(str, ref idx, out val);
                 }
-                var eq = str.IndexOf('=', sp1);  //寻找等号，如果没有等号则表示这个是一个只有属性名的属性
-                if (eq < 0)
+                var eq = IndexOfChar(str, c => c != ' ', sp1);  //寻找等号，如果名字后不是等号则表示这个是一个只有属性名的属性
+                if (eq < 0 || str[eq] != '=')
                 {
                     idx = sp1 + 1;
                     val = string.Empty;
                     return att;
                 }
-                // Spaces after '=' are skipped. If nothing follows the '=', sp1 is -1.
+                // Spaces after '=' are skipped. If nothing follows the '=', the value is empty.
                 sp1 = IndexOfChar(str, c => c != ' ', eq + 1);
+                if (sp1 < 0) { idx = str.Length; val = string.Empty; return att; }
                 //被单引号或者双引号包含的属性值
                 if (str[sp1] == '\'' || str[sp1] == '"')
                 {
