@@ -14,8 +14,8 @@ namespace DownLoader
     public partial class WdCreateNew : Window
     {
         /// <summary>
-        /// This is set on a worker thread by TbUrl_TextChanged. Values of zero or below mean the
-        /// size is unknown or the link is not downloadable.
+        /// This is set by TbUrl_TextChanged from the probe of the current URL. Values of zero or
+        /// below mean the size is unknown or the link is not downloadable.
         /// </summary>
         long FileSize = 0;
         public WdCreateNew()
@@ -101,13 +101,16 @@ namespace DownLoader
         private async void TbUrl_TextChanged(object sender, TextChangedEventArgs e)
         {
             string tp = TbUrl.Text;
-            // The network probe runs off the UI thread. Failures give an empty name, and FileSize
-            // keeps whatever the probe last set.
-            this.TbName.Text = await Task.Run(() =>
+            // Only text left unchanged for half a second is probed, not text still being typed.
+            await Task.Delay(500);
+            if (tp != TbUrl.Text) { return; }
+            long sz = -1;
+            // The network probe runs off the UI thread. Failures give an empty name and size -1.
+            string nm = await Task.Run(() =>
             {
                 try
                 {
-                    FileSize = StepDownloader.GetSourceLenth(new Uri(tp), out string fn);
+                    sz = StepDownloader.GetSourceLenth(new Uri(tp), out string fn);
                     return fn;
                 }
                 catch
@@ -115,12 +118,16 @@ namespace DownLoader
                     return String.Empty;
                 }
             });
+            // A probe of a URL that has been edited since is dropped.
+            if (tp != TbUrl.Text) { return; }
+            FileSize = sz;
+            this.TbName.Text = nm;
 
             this.LbSize.Content = FileSize <= 0 ? "未知" : FileDownloader.GetFileSizeStr(FileSize);
 
-            // This warning appears after every edit that does not resolve to a sized file,
-            // including partially typed URLs.
-            if (FileSize <= 0)
+            // This warning appears only for a whole URL that does not resolve to a sized file, not
+            // for text that is no URL yet.
+            if (FileSize <= 0 && Uri.TryCreate(tp, UriKind.Absolute, out _))
             {
                 MessageBox.Show("下载的连接可能不是文件！请检查", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
             }
