@@ -112,6 +112,21 @@ namespace DownLoader.Tests
         }
 
         [Fact]
+        public async Task SegmentStoppedByItsReceiverEndsAsFailed()
+        {
+            using var server = new LoopbackServer();
+            var url = server.AddFile("/f.bin", RandomBytes(300_000));
+            var s = new StepDownloader();
+            var ended = new TaskCompletionSource<string>();
+            s.ReceivedData += (i, b) => true;
+            s.DownLoadCompleted += _ => ended.TrySetResult("completed");
+            s.DownLoadFaild += _ => ended.TrySetResult("failed");
+
+            Assert.True(s.Start(url, 0, 299_999));
+            Assert.Equal("failed", await ended.Task.WaitAsync(Timeout));
+        }
+
+        [Fact]
         public async Task DeleteCacheRemovesCacheAndMap()
         {
             using var server = new LoopbackServer { Delay = 50 };
@@ -165,6 +180,23 @@ namespace DownLoader.Tests
             var tail = HtmlElement.Parse(null, "<p>a</p>tail").Single();
             Assert.Equal("p", tail.TagName);
             Assert.Equal("a", tail.InnerText);
+        }
+
+        [Fact]
+        public void HtmlKeepsTextAndAttributesOfLooseMarkup()
+        {
+            // 缺少 </script> 的页面仍能解析出下载链接
+            Assert.True(HtmlElement.TryParse("<html><head></head><body><a id=\"download-url\" href=\"u\">go</a><script>x</body></html>", out var eles, out _));
+            Assert.Equal("u", HtmlElement.GetAllElement(eles).Single(x => x.TagName == "a").Attributes["href"]);
+
+            // 开头多出的结束标签、无值属性、子标签前的文本、注释前的文本
+            var div = HtmlElement.Parse("</i><div>a<input disabled name=\"n\"><b>x</b>c<!--m--></div>").Single();
+            Assert.Equal(new[] { "input", "b", "!--" }, div.Children.Select(x => x.TagName));
+            Assert.Equal("", div.Children[0].Attributes["disabled"]);
+            Assert.Equal("n", div.Children[0].Attributes["name"]);
+            Assert.Equal("x", div.Children[1].InnerText);
+            Assert.Equal("a", div.InnerText);
+            Assert.Equal("cm", div.Children[2].InnerText);
         }
     }
 }
