@@ -165,7 +165,7 @@ namespace DownLoader
         /// <summary>
         /// 开始下载
         /// </summary>
-        public void Start() { IsRunning = !LocakFileWriter.IsOpended; }
+        public void Start() { IsRunning = !LocakFileWriter.IsClosed; }
         /// <summary>
         /// 暂停下载
         /// </summary>

@@ -40,7 +40,7 @@ namespace DownLoader
         /// <summary>
         /// 文件流是否已经被关闭
         /// </summary>
-        public bool IsOpended => FileStream == null;
+        public bool IsClosed => FileStream == null;
         /// <summary>
         /// 文件正在写入文件系统
         /// </summary>
