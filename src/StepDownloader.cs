@@ -260,9 +260,7 @@ namespace DownLoader
         {
             byte[] buffer = new byte[65536];
             int len;
-            // Because Max already gives at least 65536, the read size is always 65536 no matter
-            // how short the range is.
-            while ((len = st.Read(buffer, 0, Math.Min(65536, Math.Max((int)(to - from), 65536)))) > 0)
+            while ((len = st.Read(buffer, 0, buffer.Length)) > 0)
             {
                 byte[] sb = new byte[len];
                 Array.Copy(buffer, sb, len);
