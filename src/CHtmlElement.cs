@@ -385,7 +385,7 @@ namespace DownLoader
                 ptxt += src.Substring(st + flen + 2, (i0 - st - flen - 2)); //提取
                 idx = i0 + head.Length + 2;
                 isclose = true;
-                return head != null;
+                return true;
             }
 
             isclose = head.EndsWith("/") /*is a end of a closed label like xxx/ */;
