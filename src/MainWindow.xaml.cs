@@ -91,8 +91,6 @@ namespace DownLoader
                         if(m.Value>0)
                         {
                             SpMaps.Children.Add(GetNewLabel(st, (m.Key-st), false));
-                            // The loop ends only if st advances each pass; an entry of zero length
-                            // at the current offset would keep it at the same value.
                             st = m.Key;
                         }
                         else
