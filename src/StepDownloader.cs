@@ -125,7 +125,7 @@ namespace DownLoader
                 // Counters are reset before the task starts so the first speed sample is measured
                 // from this start.
                 LastCrunchDownloads = Downloads = 0;
-                DownLoadTask = Task.Run(() => { DownLoadDatas(st, from, to); });
+                DownLoadTask = Task.Run(() => { DownLoadDatas(st, from); });
                 // The stream and response are closed only after the read loop ends, whether it
                 // ended normally, by cancel or by exception.
                 DownLoadTask.ContinueWith(t =>
@@ -256,7 +256,7 @@ namespace DownLoader
                 rsp?.Close();
             }
         }
-        private void DownLoadDatas(Stream st, long from, long to)
+        private void DownLoadDatas(Stream st, long from)
         {
             byte[] buffer = new byte[65536];
             int len;
